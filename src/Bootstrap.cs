@@ -72,7 +72,7 @@ class Bootstrap : Form {
             // the retry path.
             using (var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(30) }) {
                 
-                HttpResponseMessage response = await http.GetAsync("https://updates.example/api/launcher", stop.Token);
+                HttpResponseMessage response = await http.GetAsync(Environment.GetEnvironmentVariable("UPDATES_URL") ?? "https://updates.example/api/launcher", stop.Token);
                 response.EnsureSuccessStatusCode();
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 string json = await response.Content.ReadAsStringAsync();

@@ -97,7 +97,7 @@ class Bootstrap : Form {
             Process.Start(psi);
             // Closing after the start ends this starter; the client runs as its own process.
             Close();
-        } catch (OperationCanceledException) {
+        } catch (OperationCanceledException) when (stop.IsCancellationRequested) {
         } catch (Exception) {
             // A failure after Close can land here once the form is gone, and touching its controls
             // would throw.

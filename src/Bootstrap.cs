@@ -74,9 +74,8 @@ class Bootstrap : Form {
                 
                 HttpResponseMessage response = await http.GetAsync(Environment.GetEnvironmentVariable("UPDATES_URL") ?? "https://updates.example/api/launcher", stop.Token);
                 response.EnsureSuccessStatusCode();
-                JavaScriptSerializer serializer = new JavaScriptSerializer();
                 string json = await response.Content.ReadAsStringAsync();
-                manifest = serializer.Deserialize<ReleaseManifest>(json);
+                manifest = new JavaScriptSerializer().Deserialize<ReleaseManifest>(json);
             }
                 
             // The manifest can be null on an empty body; any error that causes lands in the
